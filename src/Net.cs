@@ -335,7 +335,7 @@ namespace PeldeBex.Rista
                     BroadcastRemoved(removed);
                 }
                 // Clearing others' lines is logged at Info and clearing one's own at Debug.
-                if (mode != ClearMode.OwnOnly)
+                if (mode != ClearMode.Mine)
                     Log.Info(name + " cleared " + removed.Count + " drawn lines (" + (mode == ClearMode.All ? "everyone's" : "player " + target) + ").");
                 else
                     Log.Debug(name + " cleared their " + removed.Count + " lines.");

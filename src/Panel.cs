@@ -188,11 +188,11 @@ namespace PeldeBex.Rista
             _width.onClick.AddListener(() => Safe(() => RistaControl.SetThick(!RistaControl.Thick)));
             var undo = MakeButton("Undo", Pad + smallW + 6, y, smallW, RowH, out var undoLabel);
             undoLabel.text = "Undo";
-            undo.onClick.AddListener(() => Safe(RistaControl.Undo));
+            undo.onClick.AddListener(() => Safe(() => RistaControl.Undo()));
             _undo = undo;
             var clear = MakeButton("ClearMine", Pad + 2 * (smallW + 6), y, smallW, RowH, out var clearLabel);
             clearLabel.text = "Clear mine";
-            clear.onClick.AddListener(() => Safe(RistaControl.ClearMine));
+            clear.onClick.AddListener(() => Safe(() => RistaControl.ClearMine()));
             _clearMine = clear;
             y += RowH + 6;
 
