@@ -231,6 +231,8 @@ namespace PeldeBex.Rista
         public static bool AdminClear(ClearMode mode, long owner)
         {
             if (mode == ClearMode.None || Mode != DrawMode.Shared) return false;
+            // A server with no player of its own (a dedicated server's console) clears in place.
+            if (ZNet.instance.IsServer() && Player.m_localPlayer == null) return Net.ClearHere(mode, owner) >= 0;
             return Net.TrySendToServer(Names.ClearRpc, Wire.EncodeClear(mode, owner));
         }
 
