@@ -60,14 +60,14 @@ namespace PeldeBex.Rista.Tests
             Do("wait 2");
             Assert.True(File.Exists(RistaControl.ServerFile));
 
-            // One point sends nothing; without the draw key the press reaches the map.
+            // One point sends nothing; only a press without the draw key reaches the map.
             int sent = RistaControl.LastSentToken;
             Do("key down LeftAlt", "mouse down left 700 700", "mouse up left", "key up LeftAlt");
             Assert.Equal(sent, RistaControl.LastSentToken);
             var map = Minimap.instance.m_mapImageLarge.GetComponent<UIInputHandler>();
-            int presses = map.m_presses;
+            Assert.Equal((0, 0), (map.m_presses, map.m_clicks));
             Do("click 700 700");
-            Assert.Equal(presses + 1, map.m_presses);
+            Assert.Equal((1, 1), (map.m_presses, map.m_clicks));
             Assert.Equal(1, Lines);
         }
 
