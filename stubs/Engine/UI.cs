@@ -124,9 +124,7 @@ namespace UnityEngine.EventSystems
     {
         static readonly Dictionary<PointerEventData.InputButton, (GameObject down, GameObject click)> pressed =
             new Dictionary<PointerEventData.InputButton, (GameObject, GameObject)>();
-        public static GameObject LastHit { get; private set; }
-
-        internal static void Clear() { pressed.Clear(); LastHit = null; }
+        internal static void Clear() { pressed.Clear(); }
 
         public static void PointerDown(PointerEventData.InputButton button, Vector2 screen)
         {
@@ -151,7 +149,7 @@ namespace UnityEngine.EventSystems
         {
             GameObject top = null;
             foreach (var r in EngineLoop.roots.ToArray()) Hit(r, screen, ref top);
-            return LastHit = top;
+            return top;
         }
 
         // Depth first; a later hit draws on top.

@@ -29,7 +29,6 @@ public class ZRpc
     readonly ISocket m_socket;
     readonly Dictionary<string, Action<ZRpc, ZPackage>> m_functions = new Dictionary<string, Action<ZRpc, ZPackage>>();
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() => m_socket;
 
     public void Register<T>(string name, Action<ZRpc, T> handler) where T : ZPackage => m_functions[name] = (r, p) => handler(r, (T)p);
 
@@ -266,7 +265,6 @@ public class ZPackage
     public byte[] ReadByteArray(int count) => m_reader.ReadBytes(count);
     public int Size() => (int)m_stream.Length;
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public byte[] GetArray() => m_stream.ToArray();
 }
 
