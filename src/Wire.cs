@@ -32,8 +32,7 @@ namespace PeldeBex.Rista
             return Write(w =>
             {
                 w.Write(r.Token); w.Write(r.Color); w.Write(r.Width);
-                w.Write((ushort)r.Xs.Length);
-                for (int i = 0; i < r.Xs.Length; i++) { w.Write(r.Xs[i]); w.Write(r.Zs[i]); }
+                WritePoints(w, r.Xs, r.Zs, r.Xs.Length);
             });
         }
 
@@ -45,8 +44,7 @@ namespace PeldeBex.Rista
             var q = new AddRequest { Token = r.I32(), Color = r.U8(), Width = r.U8() };
             int n = r.U16();
             if (!r.Ok || n < Rules.MinPoints || n > Rules.MaxPoints) return false;
-            q.Xs = new int[n]; q.Zs = new int[n];
-            for (int i = 0; i < n; i++) { q.Xs[i] = r.I32(); q.Zs[i] = r.I32(); }
+            r.Points(n, out q.Xs, out q.Zs);
             if (!r.Done) return false;
             request = q;
             return true;
@@ -126,8 +124,7 @@ namespace PeldeBex.Rista
                 var s = new Stroke { Id = r.I64(), Owner = r.I64(), Name = r.Text(), Color = r.U8(), Width = r.U8(), Day = r.I32() };
                 int count = r.U16();
                 if (!r.Ok || count > Rules.MaxPoints) return false;
-                s.Xs = new int[count]; s.Zs = new int[count];
-                for (int k = 0; k < count; k++) { s.Xs[k] = r.I32(); s.Zs[k] = r.I32(); }
+                r.Points(count, out s.Xs, out s.Zs);
                 if (!r.Ok || !s.Usable) return false;
                 m.Strokes.Add(s);
             }
@@ -180,9 +177,15 @@ namespace PeldeBex.Rista
                 byte[] text = Encoding.UTF8.GetBytes(name);
                 w.Write((byte)text.Length); w.Write(text);
                 w.Write((byte)s.Color); w.Write((byte)s.Width); w.Write(s.Day);
-                w.Write((ushort)s.Count);
-                for (int i = 0; i < s.Count; i++) { w.Write(s.Xs[i]); w.Write(s.Zs[i]); }
+                WritePoints(w, s.Xs, s.Zs, s.Count);
             });
+        }
+
+        // The point list of an add and of a stroke: count u16, then x and z of each point.
+        private static void WritePoints(BinaryWriter w, int[] xs, int[] zs, int n)
+        {
+            w.Write((ushort)n);
+            for (int i = 0; i < n; i++) { w.Write(xs[i]); w.Write(zs[i]); }
         }
 
         private static byte[] Join(int token, bool reset, List<byte[]> strokes)
@@ -244,6 +247,12 @@ namespace PeldeBex.Rista
             public int U16() { return Take(2) ? BinaryPrimitives.ReadUInt16LittleEndian(_d.AsSpan(_p - 2)) : 0; }
             public int I32() { return Take(4) ? BinaryPrimitives.ReadInt32LittleEndian(_d.AsSpan(_p - 4)) : 0; }
             public long I64() { return Take(8) ? BinaryPrimitives.ReadInt64LittleEndian(_d.AsSpan(_p - 8)) : 0; }
+            public void Points(int n, out int[] xs, out int[] zs)
+            {
+                xs = new int[n]; zs = new int[n];
+                for (int i = 0; i < n; i++) { xs[i] = I32(); zs[i] = I32(); }
+            }
+
             public string Text()
             {
                 int n = U8();
