@@ -41,8 +41,7 @@ namespace PeldeBex.Core
 
         private static void RPC_Version(ZRpc rpc, ZPackage pkg)
         {
-            ZNet znet = ZNet.instance;
-            if (znet == null) return;
+            if (ZNet.instance == null) return;
             string theirs = pkg.ReadString();
             if (theirs != _mod.Version)
             {
@@ -50,19 +49,18 @@ namespace PeldeBex.Core
                 return;
             }
             Validated.Add(rpc);
-            ZNetPeer server = znet.GetServerPeer();
-            if (!znet.IsServer() && server != null && server.m_rpc == rpc) _synced?.Read(pkg);
+            if (FromServer(rpc)) _synced?.Read(pkg);
             Log.Debug("Validated a peer running " + _mod.Name + " " + theirs + ".");
         }
 
+        // Only the validated server decides the synced values.
         private static void RPC_Config(ZRpc rpc, ZPackage pkg)
         {
-            ZNet znet = ZNet.instance;
-            ZNetPeer server = znet != null ? znet.GetServerPeer() : null;
-            // Only the validated server decides the synced values.
-            if (server == null || server.m_rpc != rpc || !IsValidated(rpc)) return;
-            _synced?.Read(pkg);
+            if (FromServer(rpc) && IsValidated(rpc)) _synced?.Read(pkg);
         }
+
+        // Whether the call came over this client's connection to its server (a server has none).
+        private static bool FromServer(ZRpc rpc) => ZNet.instance?.GetServerPeer()?.m_rpc == rpc;
 
         [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
         private static class NewConnection
