@@ -143,7 +143,7 @@ namespace PeldeBex.Rista
                 if (s.Owner != owner) continue;
                 for (int i = 0; i + 1 < s.Count; i++)
                 {
-                    if (Stroke.SegmentDistanceSq(x, z, s.Xs[i], s.Zs[i], s.Xs[i + 1], s.Zs[i + 1]) > rsq) continue;
+                    if (!(Stroke.SegmentDistanceSq(x, z, s.Xs[i], s.Zs[i], s.Xs[i + 1], s.Zs[i + 1]) <= rsq)) continue;
                     ids.Add(s.Id);
                     break;
                 }

@@ -49,6 +49,7 @@ namespace PeldeBex.Rista.Tests
             store.Put(Make.Line(3, 2, 0, -100, 0, 100, 0));   // another owner's
             Assert.Equal(new long[] { 1 }, store.OwnNear(1, 0, 5, 5));
             Assert.Equal(new long[] { 1, 2 }, store.OwnNear(1, 0, 5, 15));
+            Assert.Empty(store.OwnNear(1, double.NaN, double.NaN, 15));   // a point that is no number
         }
 
         [Fact]
