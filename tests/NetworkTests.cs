@@ -101,6 +101,33 @@ namespace PeldeBex.Rista.Tests
         }
 
         [Fact]
+        public void ASnapshotReplacesThePlayersCopyOfTheLines()
+        {
+            var server = Host(true);
+            server.SendRouted(Server, Me, Rpc("Strokes"), Wire.EncodeSnapshot(new[] { Make.Line(1, 9), Make.Line(2, 9) })[0]);
+            server.SendRouted(Server, Me, Rpc("Strokes"), Wire.EncodeSnapshot(new[] { Make.Line(3, 9) })[0]);
+            Until(() => ClientState.View.Get(3) != null);
+            Assert.Equal(1, ClientState.View.Count);
+        }
+
+        [Fact]
+        public void ThePlayerTakesLinesRemovalsAndRefusalsOnlyFromItsServer()
+        {
+            var server = Host(true);
+            server.SendRouted(Server, Me, Rpc("Strokes"), Wire.EncodeSnapshot(new[] { Make.Line(1, 9) })[0]);
+            const long other = Server + 1;
+            server.SendRouted(other, Me, Rpc("Strokes"), Wire.EncodeSnapshot(new[] { Make.Line(2, 9) })[0]);
+            server.SendRouted(other, Me, Rpc("Removed"), Wire.EncodeRemoved(new List<long> { 1 })[0]);
+            server.SendRouted(other, Me, Rpc("Refused"), Wire.EncodeRefused(0, Refusal.TooFast));
+            var last = new StrokesMessage();
+            last.Strokes.Add(Make.Line(3, 9));
+            server.SendRouted(Server, Me, Rpc("Strokes"), Wire.EncodeStrokes(last));
+            Until(() => ClientState.View.Get(3) != null);
+            Assert.Equal(new long[] { 1, 3 }, ClientState.View.Snapshot().Select(s => s.Id).OrderBy(id => id));
+            Assert.Null(Player.LastMessage);
+        }
+
+        [Fact]
         public void AJoinedPlayersChangesReachTheServerItsFileAndEveryone()
         {
             Start("--name", "Ann", "--host", "0");
@@ -122,6 +149,32 @@ namespace PeldeBex.Rista.Tests
 
             Draw(300);
             Until(() => Lines(bob).Any(s => s.Owner == ClientState.Me));
+        }
+
+        [Fact]
+        public void APlayersLinesCountOnlyOnceItPassedTheHandshake()
+        {
+            Start("--name", "Ann", "--host", "0");
+            var bob = End(StandInConnection.Connect(IPAddress.Loopback.ToString(), StandInGame.Port));
+            bob.Send("PeerInfo", 11L, "Bob", 111L, "b");
+            Ask(bob, "Add", Wire.EncodeAdd(Make.Request()));
+            bob.Send(Rpc("Version"), "0.1.0");
+            Ask(bob, "Add", Wire.EncodeAdd(Make.Request(x: 5)));
+            Until(() => Lines(bob).Any(s => s.Xs[0] == 5));
+            Assert.Equal(1, ClientState.View.Count);
+        }
+
+        [Fact]
+        public void AStrokeThatWontReadIsRefusedWithWhyWhenItsTokenCanBeRead()
+        {
+            Start("--name", "Ann", "--host", "0");
+            var bob = Join(11, "Bob", 111, "b");
+            Ask(bob, "Add", Wire.EncodeAdd(Make.Request(201)));
+            Ask(bob, "Add", Wire.EncodeAdd(Make.Request(1)));
+            Ask(bob, "Add", new byte[] { 1, 2, 3 });
+            Ask(bob, "Add", Wire.EncodeAdd(Make.Request()));
+            Until(() => Lines(bob).Count == 1);
+            Assert.Equal(new[] { Refusal.TooManyPoints, Refusal.Invalid }, Refused(bob));
         }
 
         [Fact]

@@ -72,6 +72,14 @@ namespace PeldeBex.Rista.Tests
         }
 
         [Fact]
+        public void LeavingTheLargeMapMidStrokeSendsTheStroke()
+        {
+            Start();
+            Do("map large", "key down LeftAlt", "mouse down left 900 500", "mouse move 1000 550", "mouse move 1100 600", "map small");
+            Assert.Equal(1, Lines);
+        }
+
+        [Fact]
         public void ARightDragRubsOutOwnLines()
         {
             Start();
