@@ -134,28 +134,18 @@ namespace PeldeBex.Rista
             }
         }
 
-        // Writes beside the file and then moves over it, so a failed save leaves the old file whole.
         // Returns null or the error.
         public static string Save(string path, string text)
         {
-            string temp = path + ".tmp";
             try
             {
                 string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                byte[] bytes = new UTF8Encoding(false).GetBytes(text);
-                using (var f = new FileStream(temp, FileMode.Create, FileAccess.Write))
-                {
-                    f.Write(bytes, 0, bytes.Length);
-                    f.Flush(true);
-                }
-                File.Move(temp, path, true);
+                File.WriteAllText(path, text, new UTF8Encoding(false));
                 return null;
             }
             catch (Exception e)
             {
-                try { if (File.Exists(temp)) File.Delete(temp); }
-                catch (Exception) { }
                 return e.Message;
             }
         }

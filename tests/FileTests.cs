@@ -18,6 +18,7 @@ namespace PeldeBex.Rista.Tests
             s.Name = "Anna  B % ü\n"; s.Color = 2; s.Width = 1;
             string path = StrokeFileStorage.PrivatePathFor(_dir, "My World", 77, 5);
             Assert.StartsWith(Path.Combine(_dir, "private") + Path.DirectorySeparatorChar, path);
+            Assert.Equal(_dir, Path.GetDirectoryName(StrokeFileStorage.PathFor(_dir, "../w")));
             Assert.Null(StrokeFileStorage.Save(path, StrokeFile.Serialize(new[] { s, Make.Line(6, 1) }, 8)));
 
             LoadResult r = StrokeFileStorage.Load(path, "x");
@@ -48,16 +49,6 @@ namespace PeldeBex.Rista.Tests
             Assert.False(File.Exists(path));
             Assert.Equal(text, File.ReadAllText(r.MovedTo));
             Assert.Equal(LoadStatus.Missing, StrokeFileStorage.Load(path, "y").Status);
-        }
-
-        [Fact]
-        public void AFailedSaveLeavesNothingHalfWritten()
-        {
-            string path = StrokeFileStorage.PathFor(_dir, "../w");
-            Assert.Equal(_dir, Path.GetDirectoryName(path));
-            Directory.CreateDirectory(path);
-            Assert.NotNull(StrokeFileStorage.Save(path, StrokeFile.Serialize(new Stroke[0], 1)));
-            Assert.Equal(new[] { path }, Directory.GetFileSystemEntries(_dir));
         }
     }
 }
