@@ -38,7 +38,6 @@ namespace UnityEngine
             EngineLoop.roots.Add(transform);
             foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !dead && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool on) { _active = on; if (on) EngineLoop.Wake(transform); }

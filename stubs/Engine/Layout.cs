@@ -7,8 +7,7 @@ namespace UnityEngine
     {
         internal Transform _parent;
         internal readonly List<Transform> children = new List<Transform>();
-        Vector3 _local;
-        public virtual Vector3 localPosition { get => _local; set => _local = value; }
+        public virtual Vector3 localPosition => Vector3.zero;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent => _parent;
         public int childCount => children.Count;
@@ -88,7 +87,6 @@ namespace UnityEngine
                 return new Vector3(p.xMin + p.width * Mathf.Lerp(anchorMin.x, anchorMax.x, pivot.x) + anchoredPosition.x,
                                    p.yMin + p.height * Mathf.Lerp(anchorMin.y, anchorMax.y, pivot.y) + anchoredPosition.y, 0f);
             }
-            set { if (Up != null) anchoredPosition += (Vector2)(value - localPosition); }
         }
 
         public Vector2 offsetMin

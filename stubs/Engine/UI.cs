@@ -62,10 +62,9 @@ namespace UnityEngine.UI
     public class VertexHelper
     {
         public int currentVertCount { get; private set; }
-        public int currentIndexCount { get; private set; }
-        public void Clear() { currentVertCount = 0; currentIndexCount = 0; }
+        public void Clear() { currentVertCount = 0; }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => currentVertCount++;
-        public void AddTriangle(int i0, int i1, int i2) => currentIndexCount += 3;
+        public void AddTriangle(int i0, int i1, int i2) { }
     }
 
     public struct ColorBlock
@@ -111,7 +110,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -128,7 +126,7 @@ namespace UnityEngine.EventSystems
 
         public static void PointerDown(PointerEventData.InputButton button, Vector2 screen)
         {
-            var e = new PointerEventData(null) { button = button, position = screen };
+            var e = new PointerEventData(null) { button = button };
             var hit = Raycast(screen);
             var down = Find<IPointerDownHandler>(hit);
             foreach (var h in Handlers<IPointerDownHandler>(down)) h.OnPointerDown(e);
@@ -138,7 +136,7 @@ namespace UnityEngine.EventSystems
         public static void PointerUp(PointerEventData.InputButton button, Vector2 screen)
         {
             if (!pressed.Remove(button, out var p)) return;
-            var e = new PointerEventData(null) { button = button, position = screen };
+            var e = new PointerEventData(null) { button = button };
             foreach (var h in Handlers<IPointerUpHandler>(Find<IPointerUpHandler>(p.down))) h.OnPointerUp(e);
             var click = Find<IPointerClickHandler>(Raycast(screen));
             if (click != null && click == p.click)

@@ -56,13 +56,13 @@ public class Minimap : MonoBehaviour
 // The large map image's pointer handler. The map's own handling (pins, panning) is only counted.
 public class UIInputHandler : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler
 {
-    public int m_presses, m_releases, m_clicks;
+    public int m_presses, m_clicks;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPointerDown(PointerEventData eventData) => m_presses++;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnPointerUp(PointerEventData eventData) => m_releases++;
+    public void OnPointerUp(PointerEventData eventData) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPointerClick(PointerEventData eventData) => m_clicks++;

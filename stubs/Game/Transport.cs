@@ -82,7 +82,6 @@ public class StandInConnection
 
     public static StandInConnection Connect(string address, int port) => new StandInConnection(new TcpClient(address, port));
 
-    public bool Closed => m_socket.m_closed;
     public void Close() => m_socket.Close();
 
     // Handles the packages received so far.
