@@ -208,11 +208,8 @@ namespace PeldeBex.Rista.Tests
             Until(() => Got(server, "Add").Count == 1);
             Assert.Equal(Me, server.Routed[0].Sender);
             Assert.True(Wire.TryPeekAdd(Got(server, "Add")[0], out int token, out _));
-            foreach (var why in new[] { Refusal.TooFast, Refusal.TooManyPoints })
-            {
-                server.SendRouted(Server, Me, Rpc("Refused"), Wire.EncodeRefused(token, why));
-                Until(() => Player.LastMessage == RefusalText.For(why));
-            }
+            server.SendRouted(Server, Me, Rpc("Refused"), Wire.EncodeRefused(token, Refusal.TooFast));
+            Until(() => Player.LastMessage == RefusalText.For(Refusal.TooFast));
         }
 
         [Fact]

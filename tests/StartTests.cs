@@ -12,13 +12,13 @@ namespace PeldeBex.Rista.Tests
         int Lines => ClientState.View.Count;
 
         void Draw(int x0, int y0, int x1, int y1, string button = "left") =>
-            Do("key down LeftAlt", $"mouse down {button} {x0} {y0}", $"mouse move {(x0 + x1) / 2} {(y0 + y1) / 2}",
-               $"mouse move {x1} {y1}", $"mouse up {button}", "key up LeftAlt");
+            Do("key down LeftAlt", "mouse down " + button + " " + x0 + " " + y0, "mouse move " + (x0 + x1) / 2 + " " + (y0 + y1) / 2,
+               "mouse move " + x1 + " " + y1, "mouse up " + button, "key up LeftAlt");
 
         void Click(string button)
         {
             Vector2 p = RistaControl.PanelPoint(button);
-            Do($"click {p.x} {p.y}");
+            Do("click " + p.x + " " + p.y);
         }
 
         [Fact]
