@@ -314,7 +314,7 @@ namespace PeldeBex.Rista
                 Version = v.Version, Generation = ClientState.Generation, Shown = shown,
                 Admin = admin, Mode = mode, Color = Plugin.Cfg.Color.Value,
                 Thick = Plugin.Cfg.Thick.Value, Armed = armed, DrawKey = key,
-                Others = Plugin.Cfg.ShowOthers.Value, Me = me,
+                Others = Plugin.Cfg.ShowOthers.Value, Me = me, Note = ClientState.ModeNote(),
             };
             // Nothing it shows has changed: no text is rewritten and no layout is touched this
             // frame.
@@ -323,7 +323,7 @@ namespace PeldeBex.Rista
             _hasSeen = true;
 
             _toggleText.text = shown ? "Hide all" : "Show all";
-            _note.text = ClientState.ModeNote();
+            _note.text = seen.Note;
             for (int i = 0; i < 6; i++)
                 _swatchRings[i].enabled = i == Plugin.Cfg.Color.Value;
             _widthText.text = Plugin.Cfg.Thick.Value ? "Thick" : "Thin";
@@ -597,12 +597,14 @@ namespace PeldeBex.Rista
             public DrawMode Mode;
             public KeyCode DrawKey;
             public long Me;
+            public string Note;
 
             public bool Equals(Seen o)
             {
                 return Version == o.Version && Generation == o.Generation && Color == o.Color
                     && Shown == o.Shown && Admin == o.Admin && Thick == o.Thick && Armed == o.Armed
-                    && Others == o.Others && Mode == o.Mode && DrawKey == o.DrawKey && Me == o.Me;
+                    && Others == o.Others && Mode == o.Mode && DrawKey == o.DrawKey && Me == o.Me
+                    && Note == o.Note;
             }
         }
     }

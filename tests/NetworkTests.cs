@@ -246,11 +246,13 @@ namespace PeldeBex.Rista.Tests
         public void ALeavingPlayerIsForgottenAndGetsEveryLineAgain()
         {
             Start("--name", "Ann", "--host", "0");
+            Do("map large");
             var bob = Join(11, "Bob", 111, "b");
             for (int i = 0; i < 11; i++) Ask(bob, "Add", Wire.EncodeAdd(Make.Request()));
             Until(() => Lines(bob).Count == 10 && Refused(bob).Contains(Refusal.TooFast));
+            Until(() => RistaControl.PanelNote == "Shared with everyone here.");
             bob.Close();
-            Until(() => ZNet.instance.GetPeers().Count == 0);
+            Until(() => ZNet.instance.GetPeers().Count == 0 && RistaControl.PanelNote == "Saved with this world.");
 
             bob = Join(11, "Bob", 111, "b");
             for (int i = 0; i < 3; i++) Ask(bob, "Add", Wire.EncodeAdd(Make.Request()));
