@@ -29,6 +29,10 @@ namespace PeldeBex.Rista
             // tolerance check.
             rank[0] = rank[n - 1] = double.MaxValue;
             for (int i = 1; i < n - 1; i++) rank[i] = -1;
+            // The order in which points got their rank: a span's point always before the points
+            // inside its two halves.
+            int[] ranked = new int[n];
+            int next = 0;
 
             var pending = new Stack<int[]>();
             pending.Push(new[] { 0, n - 1 });
@@ -48,18 +52,19 @@ namespace PeldeBex.Rista
                 // A point's rank is capped by the ends of its span. That way a point is never kept
                 // before the point whose split created its span.
                 rank[worst] = Math.Min(Math.Sqrt(worstD), cap);
+                ranked[worst] = ++next;
                 pending.Push(new[] { i, worst });
                 pending.Push(new[] { worst, j });
             }
 
             var requested = new int[n];
             for (int i = 0; i < n; i++) requested[i] = i;
-            // Sorts by descending rank, with ties going to the lower index so the result is
-            // stable.
+            // Sorts by descending rank, with ties going to the point ranked first, so a capped point
+            // never comes before the point whose split created its span.
             Array.Sort(requested, (p, q) =>
             {
                 int rankOrder = rank[q].CompareTo(rank[p]);
-                return rankOrder == 0 ? p.CompareTo(q) : rankOrder;
+                return rankOrder == 0 ? ranked[p].CompareTo(ranked[q]) : rankOrder;
             });
             var keep = new bool[n];
             int kept = 0;

@@ -30,6 +30,11 @@ namespace PeldeBex.Rista.Tests
             var cz = new List<int> { 0, 2, 0, 9, 0 };
             Simplify.Reduce(cx, cz, 3, 0);
             Assert.Equal(new[] { 0, 3, 4 }, cx);
+            // A point as far out as the one that split its span comes after it.
+            var tx = new List<int> { 0, 20, 50, 100 };
+            var tz = new List<int> { 0, -9, 10, 0 };
+            Simplify.Reduce(tx, tz, 3, 0);
+            Assert.Equal(new[] { 0, 50, 100 }, tx);
         }
 
         [Fact]
