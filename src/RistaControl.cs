@@ -286,7 +286,8 @@ namespace PeldeBex.Rista
 
         internal static bool KeyHeld()
         {
-            if (!Active || Plugin.Cfg == null) return false;
+            // Once the driver has given up, drawing is off and no press is taken.
+            if (!Active || Plugin.Cfg == null || Driver.Failed) return false;
             var key = Plugin.Cfg.DrawKey.Value;
             if (key == KeyCode.None) return false;
             if (!Shown || Mode == DrawMode.Off.ToString()) return false;
@@ -311,9 +312,9 @@ namespace PeldeBex.Rista
             var mm = Minimap.instance;
             if (e.button == PointerEventData.InputButton.Left)
             {
-                // Only one gesture runs at a time. A left press during an erase is taken but
-                // starts nothing.
-                if (_erasing) return true;
+                // Only one gesture runs at a time. A left press during an erase is taken, with its
+                // click, but starts nothing.
+                if (_erasing) { _swallowLeftClick = true; return true; }
                 _drawing = true;
                 Builder.Clear();
                 SetStep(mm);
@@ -324,7 +325,7 @@ namespace PeldeBex.Rista
             }
             if (e.button == PointerEventData.InputButton.Right)
             {
-                if (_drawing) return true;
+                if (_drawing) { _swallowRightClick = true; return true; }
                 _erasing = true;
                 _erased.Clear();
                 _lastErasePoint = new Vector2(-1e6f, -1e6f);

@@ -87,7 +87,23 @@ namespace PeldeBex.Rista.Tests
             Draw(900, 500, 1100, 600);
             Draw(900, 500, 1100, 600, "right");
             Assert.Equal(0, Lines);
+
+            // The other button's press during a gesture is taken with its click.
+            Draw(900, 500, 1100, 600);
+            Do("key down LeftAlt", "mouse down right 700 700", "mouse down left 700 700", "mouse up left", "mouse up right",
+               "mouse down left 700 700", "mouse down right 700 700", "mouse up right", "mouse up left", "key up LeftAlt");
+            var map = Minimap.instance.m_mapImageLarge.GetComponent<UIInputHandler>();
+            Assert.Equal((0, 0), (map.m_presses, map.m_clicks));
+
+            // Once drawing has failed on frame after frame it is off, and rubs out nothing.
+            new HarmonyLib.Harmony("tests").Patch(typeof(MapLayer).GetMethod(nameof(MapLayer.Tick)),
+                new HarmonyLib.HarmonyMethod(typeof(StartTests).GetMethod(nameof(Fail))));
+            Do("wait 0.2");
+            Draw(900, 500, 1100, 600, "right");
+            Assert.Equal(1, Lines);
         }
+
+        public static bool Fail() => throw new System.InvalidOperationException("The map changed.");
 
         [Fact]
         public void ThePanelsButtons()
