@@ -30,12 +30,12 @@ namespace PeldeBex.Rista
                 return;
 
             ModInfo m = Plugin.Mod;
-            rpc.Register<ZPackage>(m.RpcName("Add"), RPC_Add);
-            rpc.Register<ZPackage>(m.RpcName("Erase"), RPC_Erase);
-            rpc.Register<ZPackage>(m.RpcName("Clear"), RPC_Clear);
-            rpc.Register<ZPackage>(m.RpcName("Strokes"), RPC_Strokes);
-            rpc.Register<ZPackage>(m.RpcName("Removed"), RPC_Removed);
-            rpc.Register<ZPackage>(m.RpcName("Refused"), RPC_Refused);
+            rpc.Register<ZPackage>(m.RpcName(Names.AddRpc), RPC_Add);
+            rpc.Register<ZPackage>(m.RpcName(Names.EraseRpc), RPC_Erase);
+            rpc.Register<ZPackage>(m.RpcName(Names.ClearRpc), RPC_Clear);
+            rpc.Register<ZPackage>(m.RpcName(Names.StrokesRpc), RPC_Strokes);
+            rpc.Register<ZPackage>(m.RpcName(Names.RemovedRpc), RPC_Removed);
+            rpc.Register<ZPackage>(m.RpcName(Names.RefusedRpc), RPC_Refused);
         }
 
         /// <summary>Sends to the connected server (or loops back on a host). False if there is none to send to.</summary>
@@ -79,13 +79,13 @@ namespace PeldeBex.Rista
             // Each chunk from the encoder goes out as its own rpc, keeping every package under the
             // receive bound.
             foreach (byte[] chunk in Wire.EncodeSnapshot(strokes))
-                SendTo(target, "Strokes", chunk);
+                SendTo(target, Names.StrokesRpc, chunk);
         }
 
         /// <summary>Sends one stroke to everyone.</summary>
         public static void BroadcastStrokes(StrokesMessage message)
         {
-            SendTo(ZRoutedRpc.Everybody, "Strokes", Wire.EncodeStrokes(message));
+            SendTo(ZRoutedRpc.Everybody, Names.StrokesRpc, Wire.EncodeStrokes(message));
         }
 
         /// <summary>Sends a set of removed ids to everyone, one rpc per encoded chunk.</summary>
@@ -94,7 +94,7 @@ namespace PeldeBex.Rista
             // Removed ids are split into chunks for the same reason, and each chunk is sent to
             // everybody.
             foreach (byte[] chunk in Wire.EncodeRemoved(ids))
-                SendTo(ZRoutedRpc.Everybody, "Removed", chunk);
+                SendTo(ZRoutedRpc.Everybody, Names.RemovedRpc, chunk);
         }
 
         // ---- Receiving: every payload is read back through the wire format's bound. ---------------
@@ -205,7 +205,7 @@ namespace PeldeBex.Rista
             int n;
             // The first refusal for a reason records 1, and later ones add to it.
             RefusedCounts[reason] = RefusedCounts.TryGetValue(reason, out n) ? n + 1 : 1;
-            SendTo(target, "Refused", Wire.EncodeRefused(token, reason));
+            SendTo(target, Names.RefusedRpc, Wire.EncodeRefused(token, reason));
         }
 
         static void RPC_Add(long sender, ZPackage pkg)
@@ -266,7 +266,7 @@ namespace PeldeBex.Rista
                 message.Strokes.Add(outcome.Stroke);
                 // This goes to everybody, the sender included, so the sender's copy comes from the
                 // server like everyone else's.
-                SendTo(ZRoutedRpc.Everybody, "Strokes", Wire.EncodeStrokes(message));
+                SendTo(ZRoutedRpc.Everybody, Names.StrokesRpc, Wire.EncodeStrokes(message));
                 Log.Debug("Stroke " + outcome.Stroke.Id + " (" + outcome.Stroke.Count + " points) by " + name + ".");
             }
             catch (Exception ex)

@@ -52,7 +52,7 @@ namespace PeldeBex.Rista
 
             // Without the network patches, Start returns before Active is set. The command then
             // answers "not running", and OnDestroy flushes nothing.
-            Network = PatchGroup.Apply(Mod, "shared drawings", NetworkPatches.All);
+            Network = PatchGroup.Apply(Mod, Names.NetworkGroup, NetworkPatches.All);
             if (!Network.Applied)
             {
                 Log.Error("The network patches could not be applied. Rista stays off.");
@@ -66,7 +66,7 @@ namespace PeldeBex.Rista
             bool headless = Application.isBatchMode || SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
             if (!headless)
             {
-                Map = PatchGroup.Apply(Mod, "drawing on the map", MapPatches.All);
+                Map = PatchGroup.Apply(Mod, Names.MapGroup, MapPatches.All);
                 if (!Map.Applied)
                 {
                     Log.Error("The map could not be patched. No drawings on this machine; the map works as in the game.");

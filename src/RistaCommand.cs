@@ -18,7 +18,7 @@ namespace PeldeBex.Rista
         {
             try
             {
-                new Terminal.ConsoleCommand("rista", "list shows who drew on the map; clear all or clear <player> removes lines (admins)",
+                new Terminal.ConsoleCommand(Names.Command, "list shows who drew on the map; clear all or clear <player> removes lines (admins)",
                     new Terminal.ConsoleEventFailable(args => Run(args)), false, false, false, false, false, false,
                     null, false, false, false);
             }
