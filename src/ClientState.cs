@@ -170,12 +170,11 @@ namespace PeldeBex.Rista
                     // Ids go out in batches of 64; 130 ids become 64, 64 and 2. The count covers
                     // ids in batches that were sent, not lines actually removed. A failed batch
                     // does not stop later ones.
-                    const int batch = 64;
                     int sent = 0;
-                    for (int start = 0; start < ids.Count; start += batch)
+                    for (int start = 0; start < ids.Count; start += Wire.MaxEraseIds)
                     {
                         List<long> part = new List<long>();
-                        for (int i = start; i < ids.Count && i < start + batch; i++) part.Add(ids[i]);
+                        for (int i = start; i < ids.Count && i < start + Wire.MaxEraseIds; i++) part.Add(ids[i]);
                         if (Net.TrySendToServer(Names.EraseRpc, Wire.EncodeErase(part))) sent += part.Count;
                     }
                     return sent;

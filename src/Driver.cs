@@ -336,7 +336,7 @@ namespace PeldeBex.Rista
 
         // Scratch buffers for converting stroke points to metres, so a frame that draws many strokes
         // makes no allocations: each buffer grows only when a stroke is longer than any seen before.
-        private float[] _xs = new float[200], _zs = new float[200];
+        private float[] _xs = new float[Rules.MaxPoints], _zs = new float[Rules.MaxPoints];
 
         private void Draw(StrokeGraphic g, int[] xs, int[] zs, int n, int color, int width)
         {

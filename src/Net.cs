@@ -110,14 +110,14 @@ namespace PeldeBex.Rista
             if (pkg == null)
                 return false;
             int size = pkg.Size();
-            // The size counts the 4-byte length prefix, so 65540 is 4 plus the 65536-byte payload
-            // ceiling. Fewer than 4 bytes cannot even hold the prefix.
-            if (size < 4 || size > 65540)
+            // The size counts the 4-byte length prefix on top of the payload ceiling. Fewer than 4
+            // bytes cannot even hold the prefix.
+            if (size < 4 || size > Wire.MaxPayload + 4)
                 return false;
             int length = pkg.ReadInt();
             // The claimed length must fit in what is left after the prefix. A lying length then
             // fails here instead of reading past the end. An empty payload is refused as well.
-            if (length < 1 || length > 65536 || length > pkg.Size() - pkg.GetPos())
+            if (length < 1 || length > Wire.MaxPayload || length > pkg.Size() - pkg.GetPos())
                 return false;
             data = pkg.ReadByteArray(length);
             // A short read counts as failure, so callers only ever see exactly the claimed number
@@ -233,7 +233,7 @@ namespace PeldeBex.Rista
                     {
                         Refuse(
                             sender, token,
-                            points > 200
+                            points > Rules.MaxPoints
                                 ? Refusal.TooManyPoints
                                 : Refusal.Invalid
                         );

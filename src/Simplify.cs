@@ -137,7 +137,7 @@ namespace PeldeBex.Rista
             _zs.Add(uz);
             // Once there are more than 200 points they are cut to at most 150, which keeps a long
             // gesture bounded.
-            if (_xs.Count > 200) Simplify.Reduce(_xs, _zs, 150, Tolerance);
+            if (_xs.Count > Rules.MaxPoints) Simplify.Reduce(_xs, _zs, 150, Tolerance);
             return true;
         }
 
@@ -146,7 +146,7 @@ namespace PeldeBex.Rista
             // Reduces copies of the points, so the collected points stay as they are.
             var cx = new List<int>(_xs);
             var cz = new List<int>(_zs);
-            Simplify.Reduce(cx, cz, 200, Tolerance);
+            Simplify.Reduce(cx, cz, Rules.MaxPoints, Tolerance);
             xs = cx.ToArray();
             zs = cz.ToArray();
             return xs.Length >= 2;
