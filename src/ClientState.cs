@@ -118,7 +118,7 @@ namespace PeldeBex.Rista
                 if (net == null) return DrawMode.None;
                 // The host is always Shared, even with no peers. Only after this does a missing
                 // server peer mean None.
-                if (net.IsServer() || PeldeBex.Core.VersionHandshake.ConnectedToValidatedServer) return DrawMode.Shared;
+                if (net.IsServer() || VersionHandshake.ConnectedToValidatedServer) return DrawMode.Shared;
                 if (net.GetServerPeer() == null || Player.m_localPlayer == null) return DrawMode.None;
                 return DrawMode.Private;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using PeldeBex.Core;
 using UnityEngine;
 using UnityEngine.UI;
@@ -108,10 +109,8 @@ namespace PeldeBex.Rista
         /// <summary>Whether this layer is active in the hierarchy.</summary>
         public bool Visible => _root != null && _root.gameObject.activeInHierarchy;
 
-        private readonly System.Collections.Generic.Dictionary<long, StrokeGraphic> _shown =
-            new System.Collections.Generic.Dictionary<long, StrokeGraphic>();
-        private readonly System.Collections.Generic.Stack<StrokeGraphic> _pool =
-            new System.Collections.Generic.Stack<StrokeGraphic>();
+        private readonly Dictionary<long, StrokeGraphic> _shown = new Dictionary<long, StrokeGraphic>();
+        private readonly Stack<StrokeGraphic> _pool = new Stack<StrokeGraphic>();
         private readonly Minimap _mm;
         private readonly RawImage _map;
         private readonly bool _large;
@@ -129,7 +128,7 @@ namespace PeldeBex.Rista
         private long _seenMe;             // and so is whose the player is
         private StrokeGraphic _preview;   // the stroke being traced right now
 
-        private UnityEngine.Rect _lastUv, _lastRect;
+        private Rect _lastUv, _lastRect;
 
 
         // ---- lifetime ------------------------------------------------------------------------------
@@ -208,9 +207,9 @@ namespace PeldeBex.Rista
             {
                 Transform child = parent.GetChild(i);
                 if (child == _root) continue;
-                if (child.name.StartsWith("Cartographer Markers", System.StringComparison.Ordinal))
+                if (child.name.StartsWith("Cartographer Markers", StringComparison.Ordinal))
                     markers = i;
-                else if (child.name.StartsWith("Cartographer Tiles", System.StringComparison.Ordinal))
+                else if (child.name.StartsWith("Cartographer Tiles", StringComparison.Ordinal))
                     tiles = i;
             }
 
@@ -238,7 +237,7 @@ namespace PeldeBex.Rista
         /// </summary>
         private void Follow()
         {
-            UnityEngine.Rect uv = _map.uvRect, rect = _root.rect;
+            Rect uv = _map.uvRect, rect = _root.rect;
             // Scale and offset are recomputed only when the visible texture region or the layer's
             // rect changes.
             if (uv == _lastUv && rect == _lastRect) return;
@@ -262,7 +261,7 @@ namespace PeldeBex.Rista
 
             // Width is kept in screen pixels, so lines are re-laid only when the scale has moved by
             // a whole band rather than every frame.
-            int band = UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Log(UnityEngine.Mathf.Max(sy, 1e-6f)) / UnityEngine.Mathf.Log(BandStep));
+            int band = Mathf.RoundToInt(Mathf.Log(Mathf.Max(sy, 1e-6f)) / Mathf.Log(BandStep));
             if (band == _band) return;
             _band = band;
             foreach (StrokeGraphic g in _shown.Values)
@@ -289,15 +288,15 @@ namespace PeldeBex.Rista
             float pixels = width == 0 ? 3f : 7f;
             if (!_large) pixels *= 0.6f;
             // A band not yet set counts as band 0.
-            float scale = UnityEngine.Mathf.Pow(BandStep, _band == int.MinValue ? 0 : _band);
-            return pixels * 0.5f / UnityEngine.Mathf.Max(scale, 1e-6f);
+            float scale = Mathf.Pow(BandStep, _band == int.MinValue ? 0 : _band);
+            return pixels * 0.5f / Mathf.Max(scale, 1e-6f);
         }
 
         private void Sync(StrokeStore view, bool showOthers, long me)
         {
             // Recycle first, build after.
             _drop.Clear();
-            foreach (System.Collections.Generic.KeyValuePair<long, StrokeGraphic> kv in _shown)
+            foreach (KeyValuePair<long, StrokeGraphic> kv in _shown)
             {
                 Stroke s = view.Get(kv.Key);
                 // Lines that are gone from the view, and other players' lines while they are
@@ -356,7 +355,7 @@ namespace PeldeBex.Rista
         {
             // Colours outside 0..5 are clamped, for example 9 becomes 5. Alpha 235 leaves lines
             // slightly see-through.
-            byte[] rgb = Palette.Rgb[UnityEngine.Mathf.Clamp(color, 0, 5)];
+            byte[] rgb = Palette.Rgb[Mathf.Clamp(color, 0, 5)];
             return new Color32(rgb[0], rgb[1], rgb[2], 235);
         }
 
@@ -376,7 +375,7 @@ namespace PeldeBex.Rista
         /// <summary>
         /// Shows the stroke being traced right now, above every other line.
         /// </summary>
-        public void SetPreview(System.Collections.Generic.IList<int> xs, System.Collections.Generic.IList<int> zs, int color, int width)
+        public void SetPreview(IList<int> xs, IList<int> zs, int color, int width)
         {
             if (_root == null) return;
             if (_preview == null)
@@ -389,7 +388,7 @@ namespace PeldeBex.Rista
             _preview.transform.SetAsLastSibling();
 
             // Only as many points as the shorter list holds are drawn.
-            int n = System.Math.Min(xs.Count, zs.Count);
+            int n = Math.Min(xs.Count, zs.Count);
             int[] ix = new int[n], iz = new int[n];
             for (int i = 0; i < n; i++) { ix[i] = xs[i]; iz[i] = zs[i]; }
             _previewWidth = width;
@@ -421,10 +420,10 @@ namespace PeldeBex.Rista
         }
 
         /// <summary>The content container's scale.</summary>
-        public UnityEngine.Vector3 ContentScale => _content == null ? UnityEngine.Vector3.zero : _content.localScale;
+        public Vector3 ContentScale => _content == null ? Vector3.zero : _content.localScale;
 
         /// <summary>The content container's position.</summary>
-        public UnityEngine.Vector2 ContentOffset => _content == null ? UnityEngine.Vector2.zero : _content.anchoredPosition;
+        public Vector2 ContentOffset => _content == null ? Vector2.zero : _content.anchoredPosition;
 
         /// <summary>Where this layer stands among the map's own children.</summary>
         public int SiblingIndex => _root == null ? -1 : _root.GetSiblingIndex();
@@ -433,9 +432,8 @@ namespace PeldeBex.Rista
         public bool IsShowing(long id) => _shown.ContainsKey(id);
 
         // Scratch list for Sync, and the width each shown line was drawn with.
-        private readonly System.Collections.Generic.List<long> _drop = new System.Collections.Generic.List<long>();
-        private readonly System.Collections.Generic.Dictionary<long, int> _widths =
-            new System.Collections.Generic.Dictionary<long, int>();
+        private readonly List<long> _drop = new List<long>();
+        private readonly Dictionary<long, int> _widths = new Dictionary<long, int>();
 
         public const float BandStep = 1.25f;        // rebuild when the effective scale has moved this much
         /// <summary>

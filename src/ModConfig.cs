@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using BepInEx.Configuration;
 using PeldeBex.Core;
@@ -90,7 +91,7 @@ namespace PeldeBex.Rista
         /// Yields each RPC name and both Harmony ids. A new name added above is only included if it
         /// is also added here.
         /// </summary>
-        public static System.Collections.Generic.IEnumerable<string> All(ModInfo mod)
+        public static IEnumerable<string> All(ModInfo mod)
         {
             yield return mod.RpcName(AddRpc);
             yield return mod.RpcName(EraseRpc);

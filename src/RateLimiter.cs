@@ -12,7 +12,7 @@ namespace PeldeBex.Rista
 
         private readonly double _capacity;
         private readonly double _perSecond;
-        private readonly System.Collections.Generic.Dictionary<long, Bucket> _buckets = new System.Collections.Generic.Dictionary<long, Bucket>();
+        private readonly Dictionary<long, Bucket> _buckets = new Dictionary<long, Bucket>();
 
         public RateLimiter(double capacity, double perSecond)
         {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using PeldeBex;
 using PeldeBex.Core;
 
 namespace PeldeBex.Rista
@@ -148,7 +147,7 @@ namespace PeldeBex.Rista
 
         internal static MapLayer Large => _large;
         internal static MapLayer Small => _small;
-        internal static global::PeldeBex.Rista.Panel PanelUi => _panel;
+        internal static Panel PanelUi => _panel;
         public static bool LargeLayerVisible => _large != null && _large.Visible;
         public static bool SmallLayerVisible => _small != null && _small.Visible;
         public static int LargeShown => _large == null || !_large.Visible ? 0 : _large.Shown;
@@ -162,8 +161,8 @@ namespace PeldeBex.Rista
         public static bool SmallIsShowing(long id) => _small != null && _small.Visible && _small.IsShowing(id);
         public static Vector2 LargeScreenOf(Vector3 world) => _large == null ? new Vector2(float.NaN, float.NaN) : _large.ScreenOf(world);
 
-        public static bool DriverEnabled => global::PeldeBex.Rista.Driver.Instance != null && global::PeldeBex.Rista.Driver.Instance.enabled;
-        public static int DriverFrames => global::PeldeBex.Rista.Driver.Frames;
+        public static bool DriverEnabled => Driver.Instance != null && Driver.Instance.enabled;
+        public static int DriverFrames => Driver.Frames;
         public static bool PanelVisible => _panel != null && _panel.Visible;
         public static Rect PanelRect => _panel == null ? Rect.zero : _panel.ScreenRect;
         public static string PanelWhere => _panel == null ? "" : _panel.Where;
@@ -617,6 +616,6 @@ namespace PeldeBex.Rista
             _saveAt = Time.unscaledTime + 10f;
         }
 
-        public static System.Collections.Generic.List<Stroke> Snapshot() => _service.Store.Snapshot();
+        public static List<Stroke> Snapshot() => _service.Store.Snapshot();
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using PeldeBex.Core;
 
 namespace PeldeBex.Rista.Patches
 {
@@ -22,7 +23,7 @@ namespace PeldeBex.Rista.Patches
             private static void Postfix(ZNet __instance, ZRpc rpc)
             {
                 // Only the server answers, and only a peer that passed the version check.
-                if (!__instance.IsServer() || !PeldeBex.Core.VersionHandshake.IsValidated(rpc) || !ServerState.EnsureLoaded()) return;
+                if (!__instance.IsServer() || !VersionHandshake.IsValidated(rpc) || !ServerState.EnsureLoaded()) return;
                 foreach (ZNetPeer peer in __instance.GetPeers())
                     if (peer.m_rpc == rpc) Net.SendSnapshot(peer.m_uid, ServerState.Snapshot());
             }
