@@ -186,14 +186,12 @@ namespace PeldeBex.Rista
             // The line width: your own choice, thin or thick.
             _width = MakeButton("Width", Pad, y, smallW, RowH, out _widthText);
             _width.onClick.AddListener(() => Safe(() => RistaControl.SetThick(!RistaControl.Thick)));
-            var undo = MakeButton("Undo", Pad + smallW + 6, y, smallW, RowH, out var undoLabel);
+            _undo = MakeButton("Undo", Pad + smallW + 6, y, smallW, RowH, out var undoLabel);
             undoLabel.text = "Undo";
-            undo.onClick.AddListener(() => Safe(() => RistaControl.Undo()));
-            _undo = undo;
-            var clear = MakeButton("ClearMine", Pad + 2 * (smallW + 6), y, smallW, RowH, out var clearLabel);
+            _undo.onClick.AddListener(() => Safe(() => RistaControl.Undo()));
+            _clearMine = MakeButton("ClearMine", Pad + 2 * (smallW + 6), y, smallW, RowH, out var clearLabel);
             clearLabel.text = "Clear mine";
-            clear.onClick.AddListener(() => Safe(() => RistaControl.ClearMine()));
-            _clearMine = clear;
+            _clearMine.onClick.AddListener(() => Safe(() => RistaControl.ClearMine()));
             y += RowH + 6;
 
             // Admin-only, and clears everyone's lines, your own included, so it takes a second
@@ -304,7 +302,6 @@ namespace PeldeBex.Rista
                 _adminCheckFrame = Time.frameCount + AdminCheckIntervalFrames;
                 _admin = ClientState.IsAdmin;
             }
-            bool admin = _admin;
             DrawMode mode = ClientState.Mode;
             long me = ClientState.Me;
             bool armed = Time.unscaledTime < _clearAllArmedUntil;
@@ -312,7 +309,7 @@ namespace PeldeBex.Rista
             var seen = new Seen
             {
                 Version = v.Version, Generation = ClientState.Generation, Shown = shown,
-                Admin = admin, Mode = mode, Color = Plugin.Cfg.Color.Value,
+                Admin = _admin, Mode = mode, Color = Plugin.Cfg.Color.Value,
                 Thick = Plugin.Cfg.Thick.Value, Armed = armed, DrawKey = key,
                 Others = Plugin.Cfg.ShowOthers.Value, Me = me, Note = ClientState.ModeNote(),
             };
@@ -347,7 +344,7 @@ namespace PeldeBex.Rista
             // line of your own.
             _undo.interactable = active && mine > 0;
             _clearMine.interactable = active && mine > 0;
-            bool showClearAll = admin && mode == DrawMode.Shared;
+            bool showClearAll = _admin && mode == DrawMode.Shared;
             // SetActive is only called on a change, so the button is not toggled every refresh.
             if (_clearAll.gameObject.activeSelf != showClearAll)
                 _clearAll.gameObject.SetActive(showClearAll);
@@ -421,8 +418,8 @@ namespace PeldeBex.Rista
                     AddControl(hint != null ? hint.transform : null, canvasRt, fit);
 
             // Screen pixels per unit of the panel's parent.
-            float fitScale = ((RectTransform)_root.parent).rect.height > 1f
-                ? ScreenRectOf((RectTransform)_root.parent).height / ((RectTransform)_root.parent).rect.height : 1f;
+            float fitScale = canvasRt.rect.height > 1f
+                ? ScreenRectOf(canvasRt).height / canvasRt.rect.height : 1f;
             if (fitScale <= 0) fitScale = 1f;
             _key.Clear();
             _key.Add(Screen.width);

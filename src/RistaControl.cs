@@ -289,7 +289,7 @@ namespace PeldeBex.Rista
             if (!Active || Plugin.Cfg == null || Driver.Failed) return false;
             var key = Plugin.Cfg.DrawKey.Value;
             if (key == KeyCode.None) return false;
-            if (!Shown || Mode == DrawMode.Off.ToString()) return false;
+            if (!Shown || ClientState.Mode == DrawMode.Off) return false;
             if (Minimap.instance == null || Minimap.instance.m_mode != Minimap.MapMode.Large) return false;
             // A gamepad with no mouse active cannot draw, since gestures follow the pointer.
             if (ZInput.IsGamepadActive() && !ZInput.IsMouseActive()) return false;
