@@ -146,8 +146,8 @@ namespace PeldeBex.Rista
             _root.offsetMin = Vector2.zero; _root.offsetMax = Vector2.zero;
             _root.pivot = Vector2.zero;       // content coordinates not relative to the middle
 
-            GameObject sizerGo = new GameObject("Content", typeof(RectTransform));
-            _content = (RectTransform)sizerGo.transform;
+            GameObject content = new GameObject("Content", typeof(RectTransform));
+            _content = (RectTransform)content.transform;
             _content.SetParent(_root, false);
             // Content is a zero-sized point at the bottom-left corner of root. Follow positions
             // and scales it, and the line graphics hang from it.

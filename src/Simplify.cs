@@ -57,18 +57,18 @@ namespace PeldeBex.Rista
                 pending.Push(new[] { worst, j });
             }
 
-            var requested = new int[n];
-            for (int i = 0; i < n; i++) requested[i] = i;
+            var byRank = new int[n];
+            for (int i = 0; i < n; i++) byRank[i] = i;
             // Sorts by descending rank, with ties going to the point ranked first, so a capped point
             // never comes before the point whose split created its span.
-            Array.Sort(requested, (p, q) =>
+            Array.Sort(byRank, (p, q) =>
             {
                 int rankOrder = rank[q].CompareTo(rank[p]);
                 return rankOrder == 0 ? ranked[p].CompareTo(ranked[q]) : rankOrder;
             });
             var keep = new bool[n];
             int kept = 0;
-            foreach (int i in requested)
+            foreach (int i in byRank)
             {
                 // Stops at max or at the first rank under tolerance. Since max is at least 2, both
                 // endpoints are always kept.
