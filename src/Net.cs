@@ -266,7 +266,7 @@ namespace PeldeBex.Rista
                 message.Strokes.Add(outcome.Stroke);
                 // This goes to everybody, the sender included, so the sender's copy comes from the
                 // server like everyone else's.
-                SendTo(ZRoutedRpc.Everybody, Names.StrokesRpc, Wire.EncodeStrokes(message));
+                BroadcastStrokes(message);
                 Log.Debug("Stroke " + outcome.Stroke.Id + " (" + outcome.Stroke.Count + " points) by " + name + ".");
             }
             catch (Exception ex)
